@@ -64,6 +64,18 @@ AgentService
 
         #endregion
 
+        #region Entry point
+
+        /// <summary>
+        /// Runs the service under the service host.
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase.Run(new AgentWindowsService());
+        }
+
+        #endregion
+
         #region Service logic
         /// <summary>
         /// On system shutdown the agent is only notified, with 517, and not closed, and no hard
