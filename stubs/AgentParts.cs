@@ -23,7 +23,7 @@ namespace SmartX.ControlUp.Common
     public static class Utils
     {
         public const string SERVER_AGENT_REMOTE_ASSEMBLY_NAME = "cuAgent";
-        public const string WATCHDOG_REG_KEY = @"SOFTWARE\Smart-X\ControlUp\Agent\Watchdog";
+        public const string WATCHDOG_REG_KEY = @"SOFTWARE\Smart-X\ControlUp\Agent";
     }
 }
 
