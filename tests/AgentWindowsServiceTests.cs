@@ -159,16 +159,17 @@ public class AgentWindowsServiceTests
     [Fact]
     public void EmergencyShutdownRules()
     {
-        // DisableDumpCreation = 1: the folder is left as it is and the service keeps running.
+        // DisableDumpCreation = 1: the folder is left as it is and the service still stops.
         string sFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         string[] oldDumps = SevenOldDumps(sFolder);
         var entries = EmergencyShutdown(sFolder, 1);
         Assert.Equal(oldDumps, Directory.GetFiles(sFolder).OrderBy(f => f));
-        Assert.DoesNotContain("ServerComm: Connection closed. (0)", entries);
+        Assert.Contains("ServerComm: Connection closed. (0)", entries);
         Directory.Delete(sFolder, true);
 
-        // A dump folder that does not exist ends in entry 815.
+        // A dump folder that does not exist ends in entry 815, and the service still stops.
         entries = EmergencyShutdown(Path.Combine(sFolder, "missing"), 0);
         Assert.Contains(entries, e => e.EndsWith("(815)"));
+        Assert.Contains("ServerComm: Connection closed. (0)", entries);
     }
 }

@@ -182,10 +182,12 @@ AgentService
                     // Only the value 1 disables dumps; any other number keeps them on.
                     disableDumpCreation = Convert.ToInt32(agentKey.GetValue("DisableDumpCreation", 0)) == 1;
                     dumpFileLocation = agentKey.GetValue("DumpFileLocation", dumpFileLocation).ToString();
+                    agentKey.Close();
                 }
 
                 if (disableDumpCreation)
                 {
+                    Stop();
                     return;
                 }
 
@@ -222,6 +224,7 @@ AgentService
             catch (Exception ex)
             {
                 m_EventLog.Log("Error while stopping the agent due to fatal error.\r\n" + sxDebug.GetRecursiveException(ex), EventLogEntryType.Error, 815);
+                Stop();
             }
         }
 
