@@ -51,7 +51,6 @@ namespace SmartX.ControlUp.Hypervisors
 
         public void ApplyDirectory(ChannelManager a_ChannelManager)
         {
-            a_ChannelManager.Directories.Add(this);
             new paEventLog("Directories").Log("Hypervisor directory applied.", EventLogEntryType.Information);
         }
     }
@@ -65,7 +64,6 @@ namespace SmartX.ControlUp.Communication
 
         public void ApplyDirectory(ChannelManager a_ChannelManager)
         {
-            a_ChannelManager.Directories.Add(this);
             new paEventLog("Directories").Log("Secured client directory applied.", EventLogEntryType.Information);
         }
     }

@@ -2,7 +2,6 @@
 // client factory and its channel manager), which belongs to the larger program: it does no
 // networking and writes one event-log entry for each call it gets.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using paServer.Communication.Abstractions;
@@ -24,12 +23,8 @@ namespace paServer.Communication.Grpc
 
 namespace SmartX.ControlUp.WCF
 {
-    /// <summary>
-    /// Holds the directories that were applied to the connection's channels.
-    /// </summary>
     public class ChannelManager
     {
-        public List<object> Directories { get; } = new List<object>();
     }
 }
 
