@@ -23,8 +23,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Security.Principal;
 
-namespace
-AgentService
+namespace AgentService
 {
     /// <summary>
     /// Windows service host for the agent. When enabled, the watchdog is started before the server
@@ -115,7 +114,7 @@ AgentService
                 }, Utils.SERVER_AGENT_REMOTE_ASSEMBLY_NAME+".log4net");
                 // The start task is not awaited; OnStart goes on to create the agent without
                 // waiting for the watchdog.
-                var task = WatchdogProvider.Instance.StartAsync(m_sName, Utils.WATCHDOG_REG_KEY, defaultOptions, Controlup.ProcessWatchdog.Configuration.DefaultConstsFactory.AgentWDDefault, useEnvVars: false);
+                WatchdogProvider.Instance.StartAsync(m_sName, Utils.WATCHDOG_REG_KEY, defaultOptions, Controlup.ProcessWatchdog.Configuration.DefaultConstsFactory.AgentWDDefault, useEnvVars: false);
             }
             catch (Exception ex)
             {
@@ -195,7 +194,6 @@ AgentService
                 var dumpFolderInfo = new DirectoryInfo(dumpFileLocation);
                 var dumpFilesFindResults = dumpFolderInfo.GetFiles(dumpFileName + "*").OrderBy(f => f.CreationTime).ToList();
                 int dumpsCount = dumpFilesFindResults.Count;
-                var agentDrives = DriveInfo.GetDrives();
                 var dumpDriveInfo = new DriveInfo(Path.GetPathRoot(dumpFileLocation));
                 // Free space divided by total size of the dump folder's drive. For example, 20 GB
                 // free of 100 GB gives 0.2, which passes the 0.1 check below.
