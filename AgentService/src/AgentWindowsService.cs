@@ -125,10 +125,10 @@ namespace AgentService
         /// <summary>
         /// Levels not listed here fall back to Error.
         /// </summary>
-        private static LogLevel ToWdLogLevel(eLoggingLevel eLoggingLevel)
+        private static LogLevel ToWdLogLevel(eLoggingLevel a_eLoggingLevel)
         {
             LogLevel retVal = LogLevel.Error;
-            switch (eLoggingLevel)
+            switch (a_eLoggingLevel)
             {
                 case eLoggingLevel.Error:
                     retVal = LogLevel.Error;
@@ -197,7 +197,7 @@ namespace AgentService
                 var dumpDriveInfo = new DriveInfo(Path.GetPathRoot(dumpFileLocation));
                 // Free space divided by total size of the dump folder's drive. For example, 20 GB
                 // free of 100 GB gives 0.2, which passes the 0.1 check below.
-                decimal freeUsedSpaceRatio = (Decimal)dumpDriveInfo.AvailableFreeSpace / dumpDriveInfo.TotalSize;
+                decimal freeSpaceRatio = (Decimal)dumpDriveInfo.AvailableFreeSpace / dumpDriveInfo.TotalSize;
                 int maxAllowedDumps = 5;
                 if (dumpsCount > maxAllowedDumps-1)
                 {
@@ -209,7 +209,7 @@ namespace AgentService
                         SecureStream.DeleteFile(dumpFilesFindResults[i].FullName);
                     }
                 }
-                if (freeUsedSpaceRatio > 0.1M)
+                if (freeSpaceRatio > 0.1M)
                 {
                     // The name starts with dumpFileName so the prefix search above finds it on the
                     // next run. The timestamp has one-second resolution.
